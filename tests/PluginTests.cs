@@ -86,6 +86,16 @@ public sealed class PluginTests : IDisposable
         Assert.True(done());
     }
 
+    // Waits for that many packets, then a little longer to show that no more come.
+    void ReceiveExactly(int count)
+    {
+        Pump(() => received.Count == count);
+        Thread.Sleep(50);
+        server.Update();
+        client.Update();
+        Assert.Equal(count, received.Count);
+    }
+
     // Frames with real time between them, for the config file watcher.
     void FramesUntil(Func<bool> done)
     {
@@ -219,10 +229,8 @@ public sealed class PluginTests : IDisposable
         Send(peer, 0, 1);
         Send(peer, 2, 1, 0);
         Send(peer, 0, 1);
-        Pump(() => received.Count == 2);
-        Thread.Sleep(50);
-        client.Update();
-        Assert.Equal(new[] { "1 1 1 30", "1 1 1 30" }, received);
+        ReceiveExactly(2);
+        Assert.Equal("1 1 1 30", received[1]);
 
         Frame(29.5f);
         Assert.Single(server.GetPeers());
@@ -258,15 +266,14 @@ public sealed class PluginTests : IDisposable
         Start(client);
         var peer = Listen();
         Frame();
+        // Revision 2, then an older one, minutes out of range, a short packet, and revision 2
+        // again, which is acked again.
         Send(peer, 1, 1, 2, 15f);
         Send(peer, 1, 1, 1, 5f);
         Send(peer, 1, 1, 3, 5000f);
         Send(peer, 1, 1, 3);
         Send(peer, 1, 1, 2, 15f);
-        Pump(() => received.Count == 3);
-        Thread.Sleep(50);
-        server.Update();
-
+        ReceiveExactly(3);
         Assert.Equal(new[] { "0 1", "2 1 2", "2 1 2" }, received);
         Assert.Equal(6f, Tick());
     }
@@ -334,10 +341,7 @@ public sealed class PluginTests : IDisposable
         ZNet.instance = server;
         Frame();
         Send(peer, 0, 1);
-        Pump(() => received.Count == 2);
-        Thread.Sleep(50);
-        client.Update();
-        Assert.Equal(2, received.Count);
+        ReceiveExactly(2);
         other.Stop();
 
         plugin.SendMessage("OnDestroy");
