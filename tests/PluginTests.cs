@@ -18,6 +18,7 @@ public sealed class PluginTests : IDisposable
     readonly string home = Directory.GetCurrentDirectory();
     readonly TextWriter console = Console.Out;
     readonly StringWriter log = new StringWriter();
+    readonly string folder = Directory.CreateTempSubdirectory().FullName;
     readonly string config;
     readonly ZNet server = new ZNet(0);
     readonly ZNet client;
@@ -27,7 +28,6 @@ public sealed class PluginTests : IDisposable
 
     public PluginTests()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
         Directory.SetCurrentDirectory(folder);
         config = Path.Combine(folder, "BepInEx", "config", Plugin.PluginId + ".cfg");
         Console.SetOut(log);
@@ -42,8 +42,7 @@ public sealed class PluginTests : IDisposable
         client.Stop();
         Console.SetOut(console);
         Directory.SetCurrentDirectory(home);
-        Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(
-            Path.GetDirectoryName(config))), true);
+        Directory.Delete(folder, true);
     }
 
     // Starts the plugin as the loader does, on the given side, with an optional config file.
