@@ -15,6 +15,7 @@ namespace CustomTameTimer
         const string RpcName = "CustomTameTimer_Config_v1";
         const int Protocol = 1;
         const float GraceSeconds = 30f;
+        const float DefaultMinutes = 30f;
         static Plugin instance;
         ConfigEntry<float> minutesSetting;
         Harmony harmony;
@@ -26,7 +27,7 @@ namespace CustomTameTimer
         float nextTick;
         float nextHello;
         float connectedAt;
-        float tameMinutes = 30f;
+        float tameMinutes = DefaultMinutes;
         int revision;
         FileSystemWatcher configWatcher;
         bool configReloadPending;
@@ -87,8 +88,7 @@ namespace CustomTameTimer
         void Awake()
         {
             instance = this;
-            // The fallback default reuses GraceSeconds, so the default minutes are 30.
-            minutesSetting = Config.Bind("Server", "TamingMinutes", GraceSeconds,
+            minutesSetting = Config.Bind("Server", "TamingMinutes", DefaultMinutes,
                 new ConfigDescription("Base active taming minutes for all tameable animals. Vanilla: 30. Suggested: 15 (half), 10 (fast), 5 (very fast). Food, calmness, active-area requirements and taming boosts still apply. Server enforced; updates live and preserves earned progress.",
                 new AcceptableValueRange<float>(0.05f, 1440f)));
             Config.Save();
@@ -123,13 +123,13 @@ namespace CustomTameTimer
                 var net = ZNet.instance;
                 var server = net != null && net.IsServer();
                 // Any change of ZNet instance or role drops all handler registrations and state,
-                // then falls back to the grace value until settings are known.
+                // then falls back to the default minutes until settings are known.
                 if (session != net || wasServer != server)
                 {
                     ClearNetwork();
                     session = net;
                     wasServer = server;
-                    SetEffective(GraceSeconds);
+                    SetEffective(DefaultMinutes);
                 }
 
                 if (net != null)
@@ -258,7 +258,7 @@ namespace CustomTameTimer
         {
             var minutes = minutesSetting.Value;
             // The first pass always publishes revision 1, even when the value equals the starting
-            // grace value. Out-of-range values are ignored, and the last good value stays in
+            // default minutes. Out-of-range values are ignored, and the last good value stays in
             // effect.
             if (ValidMinutes(minutes) &&
                 (tameMinutes != minutes || revision == 0))
@@ -331,7 +331,7 @@ namespace CustomTameTimer
                     serverRpc = null;
                 }
                 received = false;
-                SetEffective(GraceSeconds);
+                SetEffective(DefaultMinutes);
                 return;
             }
 
@@ -348,7 +348,7 @@ namespace CustomTameTimer
                 revision = 0;
                 connectedAt = Time.realtimeSinceStartup;
                 nextHello = 0f;
-                SetEffective(GraceSeconds);
+                SetEffective(DefaultMinutes);
                 serverRpc.Register<ZPackage>(RpcName, ReceiveClient);
             }
 
