@@ -194,8 +194,7 @@ namespace CustomTameTimer
                 NotifyFilters.Size | NotifyFilters.LastWrite;
             // Watcher events are marshalled onto the synchronising object, so the flags below are
             // never touched by the watcher thread directly.
-            configWatcher.SynchronizingObject = BepInEx.ThreadingHelper
-                .SynchronizingObject;
+            configWatcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
             configWatcher.Changed += ConfigFileChanged;
             configWatcher.Created += ConfigFileChanged;
             configWatcher.Renamed += ConfigFileChanged;
